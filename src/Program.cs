@@ -11,7 +11,12 @@ using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
+[assembly:InternalsVisibleTo("BriviNix.Tests")]
 namespace BriviNix {
+internal static class Program{
+ [STAThread]
+ static void Main(){Application.EnableVisualStyles();Application.Run(new MainWindow());}
+}
 internal sealed class MainWindow:Form{
  readonly Backend b=new Backend();
  readonly Color bg=Color.FromArgb(8,19,33),panel=Color.FromArgb(16,31,49),field=Color.FromArgb(10,24,40),line=Color.FromArgb(36,55,77),ink=Color.FromArgb(235,245,255),muted=Color.FromArgb(151,173,196),cyan=Color.FromArgb(34,211,238),green=Color.FromArgb(52,211,153),amber=Color.FromArgb(251,191,36);
