@@ -24,7 +24,7 @@ internal sealed class AccountServer{
  /// <summary>Serves at the prefix on a background thread until the returned listener is closed.</summary>
  public static HttpListener Start(string prefix){
   var s=new AccountServer(prefix);var http=new HttpListener();http.Prefixes.Add(prefix);http.Start();
-  new Thread(delegate(){try{while(true)s.Handle(http.GetContext());}catch(Exception){}}){IsBackground=true}.Start();
+  new Thread(delegate(){try{while(true)s.Handle(http.GetContext());}catch{}}){IsBackground=true}.Start();
   return http;
  }
  AccountServer(string prefix){
