@@ -1,14 +1,7 @@
 using System;
 using System.Drawing;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.Serialization.Formatters;
-using System.Security;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Threading.Tasks;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 [assembly:InternalsVisibleTo("BriviNix.Tests")]
