@@ -35,7 +35,7 @@ internal sealed class MainWindow:Form{
   title.Controls.Add(new Label{Text="VPN",AutoSize=true,Margin=Padding.Empty,Font=new Font("Segoe UI",19F,FontStyle.Bold),ForeColor=cyan});
   TextAt(this,"PRIVATE VPN",82,49,260,20,8F,muted);TextAt(this,"BETA 0.7",338,30,70,20,8F,muted,true);
   Panel divider=new Panel{BackColor=line};Place(this,divider,24,80,384,1);
-  Location(this,24,91,384,52);
+  LocationRow(this,24,91,384,52);
   signIn.BackColor=bg;dashboard.BackColor=bg;Place(this,signIn,0,153,432,433);Place(this,dashboard,0,153,432,433);
   BuildLogin();BuildDashboard();BuildTray();
   Panel bottom=new Panel{BackColor=line};Place(this,bottom,24,590,384,1);TextAt(this,"BRIVINIX",24,599,300,18,8F,muted);
@@ -144,7 +144,7 @@ internal sealed class MainWindow:Form{
   address.ForeColor=muted;address.Font=new Font("Segoe UI",8F);Place(service,address,14,80,356,18);
   ButtonAt(dashboard,logout,"Sign out",24,399,384,30,panel,ink);
  }
- void Location(Control parent,int x,int y,int w,int h){
+ void LocationRow(Control parent,int x,int y,int w,int h){
   var row=new LocationButton(false);Place(parent,row,x,y,w,h);
   row.Click+=delegate{using(LocationPicker picker=new LocationPicker())picker.ShowDialog(this);};
  }
