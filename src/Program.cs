@@ -124,7 +124,7 @@ internal sealed class MainWindow:Form{
   TextAt(card,"PASSWORD",18,91,348,20,9F,muted,true);
   Input(card,pass,18,116,348);pass.UseSystemPasswordChar=true;pass.MaxLength=1024;pass.AccessibleName="Password";
   reveal.Text="Show password";reveal.ForeColor=muted;reveal.BackColor=panel;reveal.Font=new Font("Segoe UI",9F);Place(card,reveal,18,163,180,25);
-  ButtonAt(card,login,"Sign in",18,207,348,48,cyan,Color.FromArgb(8,19,33));
+  ButtonAt(card,login,"Sign in",18,207,348,48,cyan,bg);
   loginNote.ForeColor=muted;loginNote.Font=new Font("Segoe UI",9F);
   Place(signIn,loginNote,25,386,382,43);
  }
