@@ -211,17 +211,17 @@ internal sealed class MainWindow:Form{
   try{if(ready)own=b.OwnTunnel;}catch{known=false;}
   // A tunnel owned by this client keeps the dashboard visible even when signed out, so a tunnel
   // found at startup can still be disconnected without signing in.
-  bool signed=b.SignedIn;bool ui=own?true:signed;signIn.Visible=!ui;dashboard.Visible=ui;
+  bool signed=b.SignedIn;bool ui=own||signed;signIn.Visible=!ui;dashboard.Visible=ui;
   AcceptButton=ui?null:login;
   login.Enabled=known&&!busy&&!exiting&&!own&&!signed;user.Enabled=pass.Enabled=reveal.Enabled=login.Enabled;login.Text=busy?"Signing in...":"Sign in";
   if(initializing)loginNote.Text="Checking VPN engine...";
   else if(ready&&loginNote.Text=="Checking VPN engine...")loginNote.Text="Your password is not saved on this computer.";
-  power.Enabled=known&&!busy&&!exiting&&(own?true:signed);power.TunnelPresent=own;
+  power.Enabled=known&&!busy&&!exiting&&(own||signed);power.TunnelPresent=own;
   // Connected is shown only for this exact state string, which is produced by the status refresh;
   // any other state with the tunnel present shows as connecting, stopped or unknown.
   handshake=own&&state=="CONNECTED - recent handshake";power.HandshakeRecent=handshake;power.Pending=busy;
   power.Text=own?"Disconnect":"Connect";power.AccessibleName=power.Text;power.Invalidate();
-  logout.Enabled=!known||busy||exiting?false:signed;
+  logout.Enabled=known&&!busy&&!exiting&&signed;
   // Order of checks matters: busy outranks everything, then an unreadable state, then a recent
   // handshake, and only then the tunnel sub-states.
   status.Text=busy?"Please wait":!known?"Status unavailable":handshake?"Connected":own?(state=="TUNNEL STOPPED"?"Tunnel stopped":state=="TUNNEL STATUS UNKNOWN"?"Status unknown":"Connecting..."):"Disconnected";
