@@ -183,8 +183,7 @@ internal sealed class MainWindow:Form{
  /// </summary>
  void ApplyDetails(string result){
   if(string.IsNullOrEmpty(result)){plan.Text="Subscription not loaded";expiry.Text="";devices.Text="";lastAddress="";return;}
-  var lines=result.Split('\n');
-  foreach(var raw in lines){
+  foreach(var raw in result.Split('\n')){
    var line=raw.Trim();
    if(line.StartsWith("VPN address:")){
     // The address line may carry a device count after a '|'; only the part before it is kept as
@@ -194,11 +193,11 @@ internal sealed class MainWindow:Form{
     if(pair.Length>1)devices.Text=pair[1].Trim();
    }
    else if(line.StartsWith("Expires:")){
-    string raw2=line.Substring("Expires:".Length).Trim();
+    string expires=line.Substring("Expires:".Length).Trim();
     // A parsable timestamp is shown in local time, for example "05 Mar 2025, 14:30"; an unparsable
     // value is shown as received.
-    DateTimeOffset exp;if(DateTimeOffset.TryParse(raw2,out exp))raw2=exp.ToLocalTime().ToString("dd MMM yyyy, HH:mm");
-    expiry.Text="Expires: "+raw2;
+    DateTimeOffset exp;if(DateTimeOffset.TryParse(expires,out exp))expires=exp.ToLocalTime().ToString("dd MMM yyyy, HH:mm");
+    expiry.Text="Expires: "+expires;
    }
    else if(line.StartsWith("Devices:")){devices.Text=line;}
    else plan.Text=line;
